@@ -1,0 +1,9 @@
+using System;
+
+namespace Norrinix.Client.Server
+{
+    class EndOfBufferException : Exception
+    {
+        public EndOfBufferException() : base("End of buffer") { }
+    }
+}
