@@ -14,4 +14,12 @@ namespace Norrinix.Client {
             Type = type;
         }
     }
+
+    /// <summary>
+    /// Change codes the server sends with an employee update: 1 is an insert or change, 2 a delete.
+    /// </summary>
+    internal static class CredentialHolderChangeType {
+        public const int Updated = 1;
+        public const int Removed = 2;
+    }
 }

@@ -96,7 +96,7 @@ namespace Norrinix.Client
                                     direction = Direction.DirectionB;
                                     break;
                                 default:
-                                    direction = Direction.None;
+                                    direction = Direction.DirectionN;
                                     break;
                             }
 

@@ -3,6 +3,7 @@ using System.Linq;
 using VideoOS.Platform;
 using VideoOS.Platform.AccessControl;
 using VideoOS.Platform.AccessControl.Elements;
+using TypeCategories = VideoOS.Platform.AccessControl.TypeCategories;
 
 namespace Norrinix.Constants
 {
