@@ -67,12 +67,12 @@ namespace Norrinix.Configuration
         }
 
         /// <summary>
-        /// Parses from the last digit character onward, so only the final digit is read: "DEV_123"
-        /// gives 3. Throws if the id holds no digit.
+        /// Parses the number after the last underscore: "DEV_123" and "AP_IN_DEV_123" both give
+        /// 123. Throws if that part is not a number.
         /// </summary>
         public static int ParseNorrinixApId(string deviceId)
         {
-            return int.Parse(deviceId.Substring(deviceId.LastIndexOfAny(new[] { '0', '1', '2', '3', '4', '5', '6', '7', '8', '9' })));
+            return int.Parse(deviceId.Substring(deviceId.LastIndexOf('_') + 1));
         }
     }
 }

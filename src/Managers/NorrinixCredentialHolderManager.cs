@@ -140,7 +140,7 @@ namespace Norrinix.Managers
                     // Only holders that were present in the cache raise an invalidation.
                     if (_empCache.Remove(e.Emp.Id))
                     {
-                        FireCredentialHoldersInvalidated(new[] { e.Emp.Id.ToString() });
+                        FireCredentialHoldersInvalidated(new[] { NorrinixTypeConverter.CreateCredentialHolderId(e.Emp.Id) });
                     }
                 }
             }

@@ -563,7 +563,7 @@ namespace Norrinix.Client.Server
                 if (!TryConnectAc(ref tcpClient))
                 {
                     // sleep
-                    Task.Delay(SLEEP_MS, mainCt).Wait();
+                    mainCt.WaitHandle.WaitOne(SLEEP_MS);
                     continue;
                 }
 
