@@ -578,21 +578,25 @@ namespace Norrinix.Client.Server
                 // create manual reset event
                 ManualResetEvent jobsEvent = new ManualResetEvent(false);
 
-                // start dispatcher
-                _dispatcherTask = Task.Run(() =>
+                // start dispatcher; it and the ping loop run for the link's whole life, so each
+                // gets a thread of its own: the Connected handlers block a pool thread until the
+                // dispatcher hands them their replies. The task is assigned before it starts
+                // because the dispatcher logs its id.
+                _dispatcherTask = new Task(() =>
                 {
                     DispatchMessagesAsync(jobsEvent, messagesFromServer, replyListeners);
-                });
+                }, TaskCreationOptions.LongRunning);
+                _dispatcherTask.Start();
 
                 // start sender and receiver
                 _receiverThread = StartReceiverThread(jobsEvent, tcpClient.GetStream(), messagesFromServer);
                 _senderThread = StartSenderThread(jobsEvent, tcpClient.GetStream(), messagesToServer);
 
                 // start ping
-                _pingTask = Task.Run(() =>
+                _pingTask = Task.Factory.StartNew(() =>
                 {
                     PingServerAsync(jobsEvent, messagesToServer, replyListeners);
-                });
+                }, TaskCreationOptions.LongRunning);
 
                 // set connection works to indicate that it can receive events
                 lock (_stick)
