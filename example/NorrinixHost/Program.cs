@@ -28,7 +28,7 @@ namespace NorrinixHost
             var validation = plugin.ValidateProperties(properties);
             if (!validation.IsValid)
             {
-                Console.WriteLine("properties refused: " + validation.ErrorText);
+                Console.WriteLine($"properties refused ({validation.Key}): {validation.ErrorText}");
                 return 1;
             }
 

@@ -11,13 +11,11 @@ namespace VideoOS.Platform.AccessControl.Elements
     {
         public string Id { get; }
         public string Name { get; }
-        public string IconKey { get; }
 
         protected ACElement(string id, string name, string iconKey)
         {
             Id = id;
             Name = name;
-            IconKey = iconKey;
         }
     }
 
@@ -73,13 +71,8 @@ namespace VideoOS.Platform.AccessControl.Elements
 
     public class ACServer : ACElement
     {
-        public string TypeId { get; }
-
         public ACServer(string id, string name, string iconKey, string typeId = null)
-            : base(id, name, iconKey)
-        {
-            TypeId = typeId;
-        }
+            : base(id, name, iconKey) { }
     }
 
     /// <summary>

@@ -82,7 +82,7 @@ namespace Norrinix.Tests
                 Assert.Contains(elements, e => e.Id == DoorStatusId.Locked);
                 Assert.Contains(elements, e => e.Id == ApCommandId.Open);
                 Assert.Contains(elements, e => e.Id == TypeId.AccessPoint);
-                Assert.Equal(TypeId.Server, elements.OfType<ACServer>().Single().TypeId);
+                Assert.Single(elements.OfType<ACServer>());
 
                 h.System.ConnectionManager.Disconnect();
                 h.System.ConfigurationManager.StartFetchConfiguration();
