@@ -179,9 +179,11 @@ namespace Norrinix.Configuration
             Bitmap img = null;
             if (credentialHolderDescriptor.Photo != null && credentialHolderDescriptor.Photo.Length > 0)
             {
-                // The bitmap copy is built from the decoded image, so the stream's data is no
-                // longer needed once conversion finishes.
-                img = new Bitmap(Image.FromStream(new MemoryStream(credentialHolderDescriptor.Photo)));
+                // The bitmap copy is built from the decoded image, so the stream and the decoded
+                // image are released once conversion finishes.
+                using (var stream = new MemoryStream(credentialHolderDescriptor.Photo))
+                using (var decoded = Image.FromStream(stream))
+                    img = new Bitmap(decoded);
             }
 
             var properties = new List<ACProperty>();

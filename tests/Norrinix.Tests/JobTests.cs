@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using Norrinix.Constants;
 using Norrinix.Plugin;
 using Norrinix.Resources;
@@ -59,6 +61,25 @@ namespace Norrinix.Tests
             var system = StartSystem(FreePort(), "x");
             system.ConnectionManager.Connect();
             system.ConnectionManager.Disconnect();
+            system.Close();
+        }
+
+        [Fact]
+        public void Connection_APeerThatClosesInsideAFrameIsConnectedAgain()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var system = StartSystem(((IPEndPoint)listener.LocalEndpoint).Port, Password);
+            system.ConnectionManager.Connect();
+            using (var first = listener.AcceptTcpClient())
+            {
+                first.GetStream().Read(new byte[4096], 0, 4096); // the log-on request
+                first.GetStream().Write(new byte[] { 0, 0 }, 0, 2);
+            }
+            var again = listener.AcceptTcpClientAsync();
+            Assert.True(again.Wait(TimeoutMs));
+            again.Result.Close();
+            listener.Stop();
             system.Close();
         }
 

@@ -1,10 +1,14 @@
 using System;
+using System.Collections.Concurrent;
+using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Norrinix.Client.Server;
 using Norrinix.Configuration;
 using Norrinix.Constants;
 using Norrinix.Managers.Personal;
+using NorrinixServer;
 using VideoOS.Platform.AccessControl;
 using VideoOS.Platform.AccessControl.Plugin;
 using Xunit;
@@ -24,7 +28,9 @@ namespace Norrinix.Tests
             m.PutInt(300);
             m.PutStr("Дверь");
             m.PutDatetime(new DateTime(2024, 5, 6, 7, 8, 9));
-            Assert.Equal(16 + 4 + Encoding.UTF8.GetByteCount("Дверь") + 1 + 7, m.GetMsgLen());
+            m.PutStr("Door");
+            m.PutBin(Encoding.ASCII.GetBytes("Gate"));
+            Assert.Equal(16 + 4 + Encoding.UTF8.GetByteCount("Дверь") + 1 + 7 + 5 + 4, m.GetMsgLen());
             Assert.Equal(new byte[] { 0, 0, 1, 0x2C }, m.Buffer.Skip(16).Take(4));
 
             var read = new Message(m.Buffer.Take(m.GetMsgLen()).ToArray(), false);
@@ -34,7 +40,13 @@ namespace Norrinix.Tests
             Assert.Equal(300, read.ExtractInt());
             Assert.Equal("Дверь", read.ExtractStr());
             Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 9), read.ExtractDatetime());
+            Assert.Equal("Door", read.ExtractNonUnicodeStr());
+            Assert.Equal("Gate", read.ExtractFixedLenStr(4));
             Assert.Throws<EndOfBufferException>(() => read.ExtractInt());
+
+            var closed = new MemoryStream();
+            closed.Dispose();
+            Assert.False(m.Write(closed));
 
             var unterminated = new Message(new byte[] { 0, 0, 0, 7, 0x41, 0x42, 0x43 }, false);
             Assert.Throws<EndOfBufferException>(() => unterminated.ExtractStr());
@@ -87,6 +99,46 @@ namespace Norrinix.Tests
             Assert.True(cache.Remove(5));
             Assert.False(cache.Remove(5));
             Assert.Empty(cache.Entries);
+
+            cache.Update(new Emp(6, "Anna", 1));
+            cache.Update(new Emp(7, "Oleg", 1));
+            foreach (var entry in cache.Entries)
+                cache.Remove(entry.Id);
+            Assert.Empty(cache.Entries);
+        }
+
+        [Fact]
+        public void Dispatch_GoesOnToTheNextListenerWhenOneRemovesItself()
+        {
+            var server = new StandInServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "norrinix-data.txt"));
+            server.Start(0);
+            var properties = new NorrinixSystemProperties();
+            properties.UpdateProperties(PluginHarness.Properties("127.0.0.1", server.Port, PluginHarness.Password));
+            var sc = new ServerCommunicator(properties);
+            var calls = new BlockingCollection<string>();
+            ServerAsyncListener first = null;
+            first = new ServerAsyncListener(m => { calls.Add("first"); sc.RemoveAsyncListener(first); });
+            sc.AddAsyncListener(0x10F, first);
+            sc.AddAsyncListener(0x10F, new ServerAsyncListener(m => calls.Add("second")));
+
+            var subscribe = new Message();
+            subscribe.PutAsyncHeader(0x10E);
+            var ping = new Message();
+            ping.PutRequestHeader(MessageId.GATE_PING_REQUEST);
+            var pong = new ServerReplyListener(m => { }, () => { }, PluginHarness.TimeoutMs);
+            for (var i = 0; i < 100 && !sc.SendAsync(subscribe); i++)
+                Thread.Sleep(50);
+            // The ping is answered after the subscription ahead of it has been taken.
+            Assert.True(sc.SendRequest(ping, pong));
+            pong.AwaitFinish();
+            server.Handle("event 1 1");
+
+            Assert.True(calls.TryTake(out var call, PluginHarness.TimeoutMs));
+            Assert.Equal("first", call);
+            Assert.True(calls.TryTake(out call, PluginHarness.TimeoutMs));
+            Assert.Equal("second", call);
+            server.Stop();
+            sc.Close();
         }
 
         [Fact]

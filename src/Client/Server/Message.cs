@@ -271,10 +271,8 @@ namespace Norrinix.Client.Server
                 ++_mIPos;
             }
 
-            // The whole buffer is decoded with the system default code page and the characters are
-            // then sliced by byte offsets, so the start and length only line up when that code
-            // page maps one byte to one character.
-            string sTmp = new String(System.Text.Encoding.Default.GetString(Buffer).ToCharArray(), iStart, _mIPos - iStart);
+            // Only the string's own bytes are decoded, with the system default code page.
+            string sTmp = System.Text.Encoding.Default.GetString(Buffer, iStart, _mIPos - iStart);
             ++_mIPos;
 
             return sTmp;
@@ -329,9 +327,8 @@ namespace Norrinix.Client.Server
                 throw new EndOfBufferException();
             }
 
-            // Decodes with the system default code page and slices by byte offset, so the result
-            // only matches the bytes when that code page maps one byte to one character.
-            string sTmp = new String(System.Text.Encoding.Default.GetString(Buffer).ToCharArray(), _mIPos, l);
+            // Decodes the l bytes at the cursor with the system default code page.
+            string sTmp = System.Text.Encoding.Default.GetString(Buffer, _mIPos, l);
             _mIPos += l;
 
             return sTmp;
@@ -409,7 +406,7 @@ namespace Norrinix.Client.Server
             // Strings go on the wire as UTF-8 followed by a zero byte, matching ExtractStr.
             byte[] b = System.Text.Encoding.UTF8.GetBytes(s);
 
-            if (Buffer == null || !((_mIPos + b.Length + 1) < Buffer.Length))
+            if (Buffer == null || !((_mIPos + b.Length + 1) <= Buffer.Length))
             {
                 throw new EndOfBufferException();
             }
@@ -425,7 +422,7 @@ namespace Norrinix.Client.Server
         }
         public void PutBin(byte[] data, int len)
         {
-            if (Buffer == null || !((_mIPos + len) < Buffer.Length))
+            if (Buffer == null || !((_mIPos + len) <= Buffer.Length))
             {
                 throw new EndOfBufferException();
             }
@@ -523,6 +520,7 @@ namespace Norrinix.Client.Server
             catch (Exception ex)
             {
                 ACUtil.Log(true, "Message", ex.Message + "\n" + ex.StackTrace);
+                return false;
             }
 
             return true;

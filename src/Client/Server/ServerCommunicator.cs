@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
 using System.Collections.Concurrent;
@@ -273,12 +275,13 @@ namespace Norrinix.Client.Server
                         if (msgType == MessageId.MSGTYPE_ASYNC)
                         {
                             Dictionary<int, List<ServerAsyncListener>> asyncListenersClone;
-                            // Listeners are called on a copy taken under the lock, so callbacks
-                            // may add or remove listeners without deadlock or enumeration errors.
+                            // Listeners are called on a copy of the map and its lists taken under
+                            // the lock, so callbacks may add or remove listeners without deadlock
+                            // or enumeration errors.
                             lock (_asyncListenersLock)
                             {
                                 // clone under lock
-                                asyncListenersClone = new Dictionary<int, List<ServerAsyncListener>>(_asyncListeners);
+                                asyncListenersClone = _asyncListeners.ToDictionary(p => p.Key, p => new List<ServerAsyncListener>(p.Value));
                             }
 
                             if (asyncListenersClone.ContainsKey(icode))
@@ -343,6 +346,14 @@ namespace Norrinix.Client.Server
                     // cannot stop dispatching.
                     ACUtil.Log(true, "DISPATCH_TASK_" + _dispatcherTask.Id.ToString(), ex.Message + "\n" + ex.StackTrace);
                 }
+            }
+            // A stopped link answers nothing more, so requests still waiting are released now as
+            // timed out: the main loop may itself be waiting on one in a Connected handler.
+            foreach (var pair in replyListeners)
+            {
+                KeyValuePair<ServerReplyListener, DateTime> released;
+                if (replyListeners.TryRemove(pair.Key, out released))
+                    released.Key.OnReplyTimeout();
             }
             ACUtil.Log(false, "DISPATCH_TASK_" + _dispatcherTask.Id.ToString(), "Finished.");
         }
@@ -451,21 +462,24 @@ namespace Norrinix.Client.Server
                             }
                             bytesTotal += bytesDone;
                             // The header may arrive in pieces, so reading goes on until all 4
-                            // bytes are in.
+                            // bytes are in; a peer that closes midway ends the link.
                             while (bytesTotal < 4)
                             {
                                 bytesDone = networkStream.Read(header, bytesTotal, 4 - bytesTotal);
+                                if (bytesDone == 0)
+                                    throw new EndOfStreamException("Connection closed inside a message header.");
                                 bytesTotal += bytesDone;
                             }
 
                             // get total message length
                             int totalLengthInBytes = Message.GetInt(header, 0);
 
-                            // if invalid length - skip loop with no reading
+                            // an invalid length loses the framing, so the link is stopped
                             // server answer length is limited to 32 MB
                             if (totalLengthInBytes < 4 || totalLengthInBytes > MaxIncomingMsgLength)
                             {
-                                continue;
+                                mrEvent.Set();
+                                break;
                             }
 
                             // allocate message and copy header data
@@ -477,6 +491,8 @@ namespace Norrinix.Client.Server
                             while (bytesTotal < totalLengthInBytes)
                             {
                                 bytesDone = networkStream.Read(buffer, bytesTotal, totalLengthInBytes - bytesTotal);
+                                if (bytesDone == 0)
+                                    throw new EndOfStreamException("Connection closed inside a message.");
                                 bytesTotal += bytesDone;
                             }
 
@@ -625,9 +641,10 @@ namespace Norrinix.Client.Server
                 // wait for dispatcher
                 _dispatcherTask.Wait();
 
-                // release TCP client
+                // release TCP client and the stop event, which no worker uses any more
                 tcpClient.Close();
                 tcpClient = null;
+                jobsEvent.Dispose();
 
                 // set connection lost to indicate that it cannot receive events
                 lock (_stick)

@@ -47,9 +47,8 @@ namespace Norrinix.Managers.Personal
             {
                 lock (_stick)
                 {
-                    // The wrapper is created under the lock but reads through to the live list, so
-                    // later changes show up in it.
-                    return _cachedData.AsReadOnly();
+                    // A copy taken under the lock, so later changes cannot disturb a reader.
+                    return _cachedData.ToList().AsReadOnly();
                 }
             }
         }
@@ -66,10 +65,8 @@ namespace Norrinix.Managers.Personal
                 var existingEntry = _cachedData.Find(e => e.Id == entry.Id);
                 if (existingEntry != null)
                 {
-                    // Emp does not override Equals, so this compares references: a different
-                    // instance with identical values still replaces the cached one and reports
-                    // true.
-                    if (!existingEntry.Equals(entry))
+                    // Compared by value, so an entry equal to the cached one reports no change.
+                    if (existingEntry.Name != entry.Name || existingEntry.PhotoTs != entry.PhotoTs)
                     {
                         _cachedData[_cachedData.IndexOf(existingEntry)] = entry;
                         return true;
