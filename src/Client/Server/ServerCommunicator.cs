@@ -37,7 +37,7 @@ namespace Norrinix.Client.Server
         public event EventHandler Disconnected = delegate { };
 
         // lock object for working with connection
-        private readonly object _stick = new object();
+        private readonly object _connectionLock = new object();
 
         // lock object for cancellation token source
         private readonly object _ctsLock = new object();
@@ -165,7 +165,7 @@ namespace Norrinix.Client.Server
             if (m == null)
                 throw new ArgumentNullException();
             
-            lock (_stick)
+            lock (_connectionLock)
             {
                 if (_messagesToServer == null)
                     return false;
@@ -184,7 +184,7 @@ namespace Norrinix.Client.Server
             if (m == null || replyListener == null)
                 throw new ArgumentNullException();
 
-            lock (_stick)
+            lock (_connectionLock)
             {
                 if (_messagesToServer == null || _replyListeners == null)
                     return false;
@@ -615,7 +615,7 @@ namespace Norrinix.Client.Server
                 }, TaskCreationOptions.LongRunning);
 
                 // set connection works to indicate that it can receive events
-                lock (_stick)
+                lock (_connectionLock)
                 {
                     _messagesToServer = messagesToServer;
                     _messagesFromServer = messagesFromServer;
@@ -647,7 +647,7 @@ namespace Norrinix.Client.Server
                 jobsEvent.Dispose();
 
                 // set connection lost to indicate that it cannot receive events
-                lock (_stick)
+                lock (_connectionLock)
                 {
                     _messagesToServer = null;
                     _messagesFromServer = null;

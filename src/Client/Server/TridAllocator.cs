@@ -4,12 +4,12 @@ namespace Norrinix.Client.Server
     {
         protected TridAllocator() { }
 
-        private static readonly object _stick = new object();
+        private static readonly object _lock = new object();
         private static int _trid = 1;
 
         public static int Allocate()
         {
-            lock (_stick)
+            lock (_lock)
             {
                 return _trid++;
             }

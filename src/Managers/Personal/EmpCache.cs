@@ -24,11 +24,11 @@ namespace Norrinix.Managers.Personal
 
     /// <summary>
     /// List of Emp entries, at most one per Id when filled only through Update; every method
-    /// touches the list only while holding _stick.
+    /// touches the list only while holding _lock.
     /// </summary>
     class EmpCache
     {
-        private readonly object _stick = new object();
+        private readonly object _lock = new object();
         private readonly List<Emp> _cachedData;
 
         public EmpCache()
@@ -45,7 +45,7 @@ namespace Norrinix.Managers.Personal
         {
             get
             {
-                lock (_stick)
+                lock (_lock)
                 {
                     // A copy taken under the lock, so later changes cannot disturb a reader.
                     return _cachedData.ToList().AsReadOnly();
@@ -60,7 +60,7 @@ namespace Norrinix.Managers.Personal
         /// <returns>True if the entry was updated.</returns>
         public bool Update(Emp entry)
         {
-            lock (_stick)
+            lock (_lock)
             {
                 var existingEntry = _cachedData.Find(e => e.Id == entry.Id);
                 if (existingEntry != null)
@@ -86,7 +86,7 @@ namespace Norrinix.Managers.Personal
         /// <returns>True if the credential holder existed in the cache and was removed.</returns>
         public bool Remove(int empId)
         {
-            lock (_stick)
+            lock (_lock)
             {
                 var idx = _cachedData.FindIndex(ch => ch.Id == empId);
                 if (idx >= 0)
@@ -105,7 +105,7 @@ namespace Norrinix.Managers.Personal
         /// <returns>True if the photo has changed.</returns>
         public bool HasPhotoChanged(Emp entry)
         {
-            lock (_stick)
+            lock (_lock)
             {
                 // An Id not in the cache counts as unchanged; only a differing PhotoTs for a
                 // cached Id reports a change.
