@@ -39,14 +39,13 @@ namespace Norrinix.Client
             {
                 switch (m.GetICode())
                 {
-                    // GATE_ASYNC_SUBEMPS_UPDATE
-                    case 0x10D:
+                    case MessageId.GATE_ASYNC_SUBEMPS_UPDATE:
                         try
                         {
                             while (true)
                             {
                                 var action = m.ExtractInt();
-                                if (action == 1 /* INSERT */ || action == 2 /* DELETE */)
+                                if (action == CredentialHolderChangeType.Updated || action == CredentialHolderChangeType.Removed)
                                 {
                                 }
                                 else
@@ -56,15 +55,15 @@ namespace Norrinix.Client
                                 }
 
                                 var id = m.ExtractInt();
-                                string firstName = null;
-                                var photoLen = -1;
-                                if (action == 1 /* INSERT */)
+                                string name = null;
+                                var photoTs = -1;
+                                if (action == CredentialHolderChangeType.Updated)
                                 {
-                                    firstName = m.ExtractStr();
-                                    photoLen = m.ExtractInt();
+                                    name = m.ExtractStr();
+                                    photoTs = m.ExtractInt();
                                 }
 
-                                CredentialHolderChanged(this, new CredentialHolderChangedEventArgs(new Emp(id, firstName, photoLen), action));
+                                CredentialHolderChanged(this, new CredentialHolderChangedEventArgs(new Emp(id, name, photoTs), action));
                             }
                         }
                         catch (EndOfBufferException ex)
@@ -74,15 +73,14 @@ namespace Norrinix.Client
 
                         break;
 
-                    // GATE_ASYNC_SUBCE
-                    case 0x10F:
+                    case MessageId.GATE_ASYNC_CE:
                         try
                         {
                             var time = m.ExtractDatetime();
-                            var reader = m.ExtractInt();
+                            var eventTypeId = m.ExtractInt();
                             var device = m.ExtractInt();
                             var eventDetail = m.ExtractInt();
-                            var reason = m.ExtractInt();
+                            var credentialHolderId = m.ExtractInt();
                             var flags = m.ExtractInt();
                             var unk = m.ExtractBin(8);
                             var deviceHwId = m.ExtractInt();
@@ -100,31 +98,29 @@ namespace Norrinix.Client
                                     break;
                             }
 
-                            var norrinixEvent = NorrinixTypeConverter.CreateEventId(reader);
-                            ACUtil.Log(true, "EVENT ASYNC", "EVENT RECEIVED WITH typeId: " + reader);
-                            EventTriggered(this, new EventTriggeredEventArgs(NorrinixTypeConverter.ToAcEvent(new DoorControllerEvent(new EventDescriptor(norrinixEvent, null, "T_Door", null), time, direction, device, reason))));
+                            var norrinixEvent = NorrinixTypeConverter.CreateEventId(eventTypeId);
+                            ACUtil.Log(true, "EVENT ASYNC", "EVENT RECEIVED WITH typeId: " + eventTypeId);
+                            EventTriggered(this, new EventTriggeredEventArgs(NorrinixTypeConverter.ToAcEvent(new DoorControllerEvent(new EventDescriptor(norrinixEvent, null, TypeId.Door, null), time, direction, device, credentialHolderId))));
 
-                            if (reader == 0x1E /* sACDoorRequestExitODLevelChanged */)
+                            if (eventTypeId == 0x1E /* sACDoorRequestExitODLevelChanged */)
                             {
-                                StateChanged(this, new StateChangedEventArgs(new DeviceStatus(NorrinixTypeConverter.CreateDeviceId(device), "T_Door", 0x9 /* DOOR_OVERRIDE */, null)));
+                                StateChanged(this, new StateChangedEventArgs(new DeviceStatus(NorrinixTypeConverter.CreateDeviceId(device), TypeId.Door, DeviceState.STATE_ONLINE | DeviceState.STATE_MNG_NORMAL, null)));
                             }
-                            else if (reader == 0x1F /* sACDoorRequestExitLevelChanged */)
+                            else if (eventTypeId == 0x1F /* sACDoorRequestExitLevelChanged */)
                             {
-                                // sACDoorStatusLocked
-                                StateChanged(this, new StateChangedEventArgs(new DeviceStatus(NorrinixTypeConverter.CreateDeviceId(device), "T_Door", 0x3, null)));
+                                StateChanged(this, new StateChangedEventArgs(new DeviceStatus(NorrinixTypeConverter.CreateDeviceId(device), TypeId.Door, DeviceState.STATE_ONLINE | DeviceState.STATE_MNG_LOCKED, null)));
                             }
-                            else if (reader == 0x20 /* sACDoorStatusLockLevelChanged */)
+                            else if (eventTypeId == 0x20 /* sACDoorStatusLockLevelChanged */)
                             {
-                                // sACDoorStatusOpen
-                                StateChanged(this, new StateChangedEventArgs(new DeviceStatus(NorrinixTypeConverter.CreateDeviceId(device), "T_Door", 0x5, null)));
+                                StateChanged(this, new StateChangedEventArgs(new DeviceStatus(NorrinixTypeConverter.CreateDeviceId(device), TypeId.Door, DeviceState.STATE_ONLINE | DeviceState.STATE_MNG_UNLOCKED, null)));
                             }
-                            else if (reader == 0x24 /* sACDoorModeChanged */)
+                            else if (eventTypeId == 0x24 /* sACDoorModeChanged */)
                             {
-                                StateChanged(this, new StateChangedEventArgs(new DeviceStatus(NorrinixTypeConverter.CreateDeviceId(device), "T_Door", 0x21, null)));
+                                StateChanged(this, new StateChangedEventArgs(new DeviceStatus(NorrinixTypeConverter.CreateDeviceId(device), TypeId.Door, DeviceState.STATE_ONLINE | DeviceState.STATE_CLOSED, null)));
                             }
-                            else if (reader == 0x25 /* sACDoorHwTypeChanged */)
+                            else if (eventTypeId == 0x25 /* sACDoorHwTypeChanged */)
                             {
-                                StateChanged(this, new StateChangedEventArgs(new DeviceStatus(NorrinixTypeConverter.CreateDeviceId(device), "T_Door", 0x11, null)));
+                                StateChanged(this, new StateChangedEventArgs(new DeviceStatus(NorrinixTypeConverter.CreateDeviceId(device), TypeId.Door, DeviceState.STATE_ONLINE | DeviceState.STATE_OPENED, null)));
                             }
                         }
                         catch (EndOfBufferException ex)
@@ -178,7 +174,7 @@ namespace Norrinix.Client
                 }
 
                 var m = new Message();
-                m.PutRequestHeader(0x106 /* GATE_REQUEST_READER_TYPE_LIST */);
+                m.PutRequestHeader(MessageId.GATE_GETCEINFO_REQUEST);
 
                 sr = new ServerReplyListener(xMessage =>
                 {
@@ -195,31 +191,31 @@ namespace Norrinix.Client
                                 break;
                             }
 
-                            var eventSource = xMessage.ExtractInt();
+                            var eventFlags = xMessage.ExtractInt();
                             var typeName = xMessage.ExtractStr();
 
                             var eventCategories = new List<string>();
-                            if ((eventSource & 4) != 0)
+                            if ((eventFlags & CommonEvents.FLAG_ALLOWED) != 0)
                             {
                                 eventCategories.Add(ACBuiltInEventTypeCategories.CredentialHolderAccessGranted);
                             }
 
-                            if ((eventSource & 2) != 0)
+                            if ((eventFlags & CommonEvents.FLAG_DENY) != 0)
                             {
                                 eventCategories.Add(ACBuiltInEventTypeCategories.CredentialHolderAccessDenied);
                             }
 
-                            if ((eventSource & 1) != 0)
+                            if ((eventFlags & CommonEvents.FLAG_ATT) != 0)
                             {
                                 eventCategories.Add(ACBuiltInEventTypeCategories.Warning);
                             }
 
-                            if ((eventSource & 8) != 0)
+                            if ((eventFlags & CommonEvents.FLAG_OPRBEGIN) != 0)
                             {
                                 eventCategories.Add(ACBuiltInEventTypeCategories.AccessRequest);
                             }
 
-                            eventTypesListResult.Add(new EventDescriptor(NorrinixTypeConverter.CreateEventId(eventTypeId), typeName, "T_Door", eventCategories.Count > 0 ? eventCategories : null));
+                            eventTypesListResult.Add(new EventDescriptor(NorrinixTypeConverter.CreateEventId(eventTypeId), typeName, TypeId.Door, eventCategories.Count > 0 ? eventCategories : null));
                         }
                     }
                     catch (EndOfBufferException ex)
@@ -255,7 +251,7 @@ namespace Norrinix.Client
                 }
 
                 var m = new Message();
-                m.PutRequestHeader(0x108 /* GATE_REQUEST_DEVLIST */);
+                m.PutRequestHeader(MessageId.GATE_GETAPINFO_REQUEST);
 
                 sr = new ServerReplyListener(xMessage =>
                 {
@@ -275,7 +271,7 @@ namespace Norrinix.Client
 
                             var readerCount = xMessage.ExtractInt();
                             var type = xMessage.ExtractInt();
-                            var apName = type == 0 ? "T_Door" : null;
+                            var apName = type == 0 ? TypeId.Door : null;
 
                             var hardwareTypeId = xMessage.ExtractInt();
                             var runModeId = xMessage.ExtractInt();
@@ -333,7 +329,7 @@ namespace Norrinix.Client
                 }
 
                 var m = new Message();
-                m.PutRequestHeader(0x10A /* GATE_REQUEST_EMP_INFO */);
+                m.PutRequestHeader(MessageId.GATE_GETEMPINFO_REQUEST);
                 m.PutInt(id);
 
                 sr = new ServerReplyListener(message =>
@@ -345,10 +341,10 @@ namespace Norrinix.Client
                         if (exist)
                         {
                             var info = message.ExtractStr();
-                            var flags2 = message.ExtractInt();
+                            var photoTs = message.ExtractInt();
                             var photoLen = message.ExtractInt();
                             var photo = message.ExtractBin(photoLen);
-                            empResult = new CredentialHolderDescriptor(idOut, info, null, null, photo, flags2);
+                            empResult = new CredentialHolderDescriptor(idOut, info, null, null, photo, photoTs);
                         }
                     }
                     catch (EndOfBufferException ex)
@@ -376,7 +372,7 @@ namespace Norrinix.Client
                 if (_isConnected && _sc != null)
                 {
                     var m = new Message();
-                    m.PutAsyncHeader(0x110 /* GATE_ASYNC_SETDEVMODE */);
+                    m.PutAsyncHeader(MessageId.GATE_ASYNC_SETDEVMODE);
                     m.PutInt(targetMode);
                     m.PutInt(norrinixApId);
 
@@ -418,7 +414,7 @@ namespace Norrinix.Client
                 if (_isConnected && _sc != null)
                 {
                     var m = new Message();
-                    m.PutAsyncHeader(0x7A /* GATE_ASYNC_EACTIONSEND */);
+                    m.PutAsyncHeader(MessageId.GATE_ASYNC_REMOTEKD2);
                     m.PutInt(2 /* open */);
                     m.PutInt(norrinixApId);
                     m.PutByte(direction);
@@ -448,7 +444,7 @@ namespace Norrinix.Client
                 if (_isConnected && _sc != null)
                 {
                     var m = new Message();
-                    m.PutAsyncHeader(0x76 /* GATE_ASYNC_DEVOPR */);
+                    m.PutAsyncHeader(MessageId.GATE_ASYNC_OPRACTION);
                     m.PutInt(deviceId);
                     m.PutInt(action);
 
@@ -474,7 +470,7 @@ namespace Norrinix.Client
                 if (_sc == null) return;
 
                 var m = new Message();
-                m.PutRequestHeader(0x6B /* GATE_REQUEST_LOGON */);
+                m.PutRequestHeader(MessageId.GATE_LOGINV3_REQUEST);
                 m.PutInt(3 /* GATE_PROTO_VER */);
                 m.PutInt(0);
                 m.PutStr(_systemProperties.AdminUser);
@@ -486,8 +482,8 @@ namespace Norrinix.Client
 
                 sr = new ServerReplyListener(r =>
                 {
-                    var flags2 = r.ExtractInt();
-                    if (flags2 == 0 /* GATE_LOGON_OK */)
+                    var result = r.ExtractInt();
+                    if (result == 0 /* GATE_LOGON_OK */)
                     {
                         loginSuccessful = true;
                     }
@@ -504,13 +500,13 @@ namespace Norrinix.Client
                     if (_sc == null) return;
 
                     var m = new Message();
-                    m.PutAsyncHeader(0x10E /* GATE_ASYNC_RESUBCEEVENTS */);
-                    _sc.AddAsyncListener(0x10F /* GATE_ASYNC_SUBCE */, _asyncListener);
+                    m.PutAsyncHeader(MessageId.GATE_ASYNC_SUBCE);
+                    _sc.AddAsyncListener(MessageId.GATE_ASYNC_CE, _asyncListener);
                     if (!_sc.SendAsync(m)) return;
 
                     m = new Message();
-                    m.PutAsyncHeader(0x10C /* GATE_ASYNC_RESUBEMPSUPDATE */);
-                    _sc.AddAsyncListener(0x10D /* GATE_ASYNC_SUBEMPS_UPDATE */, _asyncListener);
+                    m.PutAsyncHeader(MessageId.GATE_ASYNC_SUBEMPS_START);
+                    _sc.AddAsyncListener(MessageId.GATE_ASYNC_SUBEMPS_UPDATE, _asyncListener);
                     if (!_sc.SendAsync(m)) return;
 
                     _isConnected = true;
