@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using VideoOS.Platform.AccessControl.Plugin;
 using System.Text;
+using Norrinix.Constants;
 
 namespace Norrinix.Client.Server
 {
@@ -45,7 +46,7 @@ namespace Norrinix.Client.Server
         /// Returns true only when a zero terminator exists at or after iPos, so the scan loops in
         /// the string readers cannot run past the end.
         /// </summary>
-        protected bool IsItSafeToExtractstring(int iPos)
+        protected bool IsItSafeToExtractString(int iPos)
         {
             if (Buffer == null)
             {
@@ -260,7 +261,7 @@ namespace Norrinix.Client.Server
         }
         public string ExtractNonUnicodeStr()
         {
-            if (Buffer == null || IsItSafeToExtractstring(_mIPos) == false)
+            if (Buffer == null || IsItSafeToExtractString(_mIPos) == false)
             {
                 throw new EndOfBufferException();
             }
@@ -279,7 +280,7 @@ namespace Norrinix.Client.Server
         }
         public string ExtractStr()
         {
-            if (Buffer == null || IsItSafeToExtractstring(_mIPos) == false)
+            if (Buffer == null || IsItSafeToExtractString(_mIPos) == false)
             {
                 throw new EndOfBufferException();
             }
@@ -489,7 +490,7 @@ namespace Norrinix.Client.Server
 
         public void PutRequestHeader(int iCode)
         {
-            PutInt(1);
+            PutInt(MessageId.MSGTYPE_REQUEST);
             // Requests carry a fresh transaction id from TridAllocator so the reply can be matched
             // to its request; each call consumes one id.
             PutInt(TridAllocator.Allocate());
@@ -497,7 +498,7 @@ namespace Norrinix.Client.Server
         }
         public void PutAsyncHeader(int iCode)
         {
-            PutInt(0);
+            PutInt(MessageId.MSGTYPE_ASYNC);
             // Async messages use type 0 and transaction id -1 because no reply is matched to them.
             PutInt(-1);
             PutInt(iCode);
@@ -773,15 +774,15 @@ namespace Norrinix.Client.Server
                 int iType = GetInt(4);
                 int iTrid = GetInt(8);
                 int iCode = GetInt(12);
-                if (iType == 0)
+                if (iType == MessageId.MSGTYPE_ASYNC)
                 {
                     s += "Async; ";
                 }
-                else if (iType == 1)
+                else if (iType == MessageId.MSGTYPE_REQUEST)
                 {
                     s += "Request; ";
                 }
-                else if (iType == 2)
+                else if (iType == MessageId.MSGTYPE_REPLY)
                 {
                     s += "Reply; ";
                 }
@@ -798,7 +799,7 @@ namespace Norrinix.Client.Server
 
             return s;
         }
-        public string GetHexstring()
+        public string GetHexString()
         {
             if (Buffer == null || Buffer.Length == 0)
             {
