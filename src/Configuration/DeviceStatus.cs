@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using VideoOS.Platform.AccessControl.Plugin;
+using Norrinix.Constants;
 
 namespace Norrinix.Configuration
 {
@@ -40,32 +41,32 @@ namespace Norrinix.Configuration
         /// </summary>
         private void ReadMask(int v)
         {
-            if ((v & 0x0000020) != 0)
+            if ((v & DeviceState.STATE_CLOSED) != 0)
             {
                 IsClosed = true;
             }
 
-            if ((v & 0x0000002) != 0)
+            if ((v & DeviceState.STATE_MNG_LOCKED) != 0)
             {
                 IsMngLocked = true;
             }
 
-            if ((v & 0x0000008) != 0)
+            if ((v & DeviceState.STATE_MNG_NORMAL) != 0)
             {
                 IsMngNormal = true;
             }
 
-            if ((v & 0x0000004) != 0)
+            if ((v & DeviceState.STATE_MNG_UNLOCKED) != 0)
             {
                 IsMngUnlocked = true;
             }
 
-            if ((v & 0x0000001) != 0)
+            if ((v & DeviceState.STATE_ONLINE) != 0)
             {
                 IsOnline = true;
             }
 
-            if ((v & 0x0000010) != 0)
+            if ((v & DeviceState.STATE_OPENED) != 0)
             {
                 IsOpened = true;
             }

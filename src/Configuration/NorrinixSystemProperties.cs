@@ -31,10 +31,10 @@ namespace Norrinix.Configuration
         /// </summary>
         private static List<ACPropertyDefinition> _propertyDefinitions = new List<ACPropertyDefinition>
             {
-                new ACPropertyDefinition("ACAddress", StringResources.ACAddress, "localhost", 0, false, StringResources.ACAddressTooltip, "StringType"),
-                new ACPropertyDefinition("ACPort", StringResources.ACPort, "3308", 0, false, StringResources.ACPortTooltip, "IntType", new [] {new ACProperty("IntTypeMinValue", "1"), new ACProperty("IntTypeMaxValue", "65535") }),
-                new ACPropertyDefinition("ACUsername", StringResources.ACUsername, "Administrator", 0, false, StringResources.ACUsernameTooltip, "StringType"),
-                new ACPropertyDefinition("ACPassword", StringResources.ACPassword, "", 0, false, StringResources.ACPasswordTooltip, "PasswordStringType")
+                new ACPropertyDefinition(Keys.Address, StringResources.ACAddress, "localhost", 0, false, StringResources.ACAddressTooltip, "StringType"),
+                new ACPropertyDefinition(Keys.Port, StringResources.ACPort, "3308", 0, false, StringResources.ACPortTooltip, "IntType", new [] {new ACProperty("IntTypeMinValue", "1"), new ACProperty("IntTypeMaxValue", "65535") }),
+                new ACPropertyDefinition(Keys.Username, StringResources.ACUsername, "Administrator", 0, false, StringResources.ACUsernameTooltip, "StringType"),
+                new ACPropertyDefinition(Keys.Password, StringResources.ACPassword, "", 0, false, StringResources.ACPasswordTooltip, "PasswordStringType")
             };
 
         public string Address { get; private set; }

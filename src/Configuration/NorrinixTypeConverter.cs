@@ -22,7 +22,7 @@ namespace Norrinix.Configuration
                 id,
                 "Сервер Norrinix. IP: " + address,
                 ACBuiltInIconKeys.ServerConnected,
-                typeId: "T_Server");
+                typeId: Constants.TypeId.Server);
         }
 
         /// <summary>
@@ -68,39 +68,39 @@ namespace Norrinix.Configuration
         public static int CreateNorrinixStateMask(ACState state)
         {
             int stateMask = 0;
-            stateMask |= 0x0000001; // IsOnline, always/unconditionally set
+            stateMask |= Constants.DeviceState.STATE_ONLINE; // always/unconditionally set
             foreach (var stateTypeId in state.StateTypeIds)
             {
-                if (stateTypeId.Equals("DS_Closed"))
+                if (stateTypeId.Equals(Constants.DoorStatusId.Closed))
                 {
-                    stateMask |= 0x0000020; // IsClosed
+                    stateMask |= Constants.DeviceState.STATE_CLOSED;
                 }
 
-                if (stateTypeId.Equals("DS_Open"))
+                if (stateTypeId.Equals(Constants.DoorStatusId.Open))
                 {
-                    stateMask |= 0x0000010; // IsOpened
+                    stateMask |= Constants.DeviceState.STATE_OPENED;
                 }
 
-                if (stateTypeId.Equals("DS_Locked"))
+                if (stateTypeId.Equals(Constants.DoorStatusId.Locked))
                 {
-                    stateMask |= 0x0000002; // IsMngLocked
+                    stateMask |= Constants.DeviceState.STATE_MNG_LOCKED;
                 }
 
-                if (stateTypeId.Equals("DS_Unlocked"))
+                if (stateTypeId.Equals(Constants.DoorStatusId.Unlocked))
                 {
-                    stateMask |= 0x0000004; //IsMngUnlocked
+                    stateMask |= Constants.DeviceState.STATE_MNG_UNLOCKED;
                 }
 
-                if (stateTypeId.Equals("DS_Normal"))
+                if (stateTypeId.Equals(Constants.DoorStatusId.Normal))
                 {
-                    stateMask |= 0x0000008; // IsMngNormal
+                    stateMask |= Constants.DeviceState.STATE_MNG_NORMAL;
                 }
 
-                if (stateTypeId.Equals("DS_Unknown"))
+                if (stateTypeId.Equals(Constants.DoorStatusId.Unknown))
                 {
                     // Unknown keeps only the online bit, but later ids in the same list can still
                     // add bits back.
-                    stateMask = stateMask & 0x0000001;
+                    stateMask = stateMask & Constants.DeviceState.STATE_ONLINE;
                 }
             }
             return stateMask;
@@ -112,7 +112,7 @@ namespace Norrinix.Configuration
                 accessPoint.AccessPointId,
                 accessPoint.AccessPointName,
                 ACBuiltInIconKeys.AccessPoint,
-                typeId: "T_AccessPoint",
+                typeId: Constants.TypeId.AccessPoint,
                 parentItemId: accessPoint.ParentId);
         }
 
@@ -125,7 +125,7 @@ namespace Norrinix.Configuration
             return new ACUnit(
                 CreateDeviceId(device.NorrinixApId),
                 device.DeviceName,
-                device.Type == "T_Door" ? ACBuiltInIconKeys.Door : ACBuiltInIconKeys.AccessPoint,
+                device.Type == Constants.TypeId.Door ? ACBuiltInIconKeys.Door : ACBuiltInIconKeys.AccessPoint,
                 typeId: device.Type,
                 parentItemId:
                     device.ParentId == 0 ? // This seems odd, but Norrinix reports 0 to mean that there is no parent, whereas Milestone
@@ -147,7 +147,7 @@ namespace Norrinix.Configuration
             yield return new ACUnit(
                 device.DeviceId,
                 device.DeviceName,
-                device.Type == "T_Door" ? ACBuiltInIconKeys.Door : ACBuiltInIconKeys.AccessPoint,
+                device.Type == Constants.TypeId.Door ? ACBuiltInIconKeys.Door : ACBuiltInIconKeys.AccessPoint,
                 typeId: device.Type,
                 parentItemId:
                     device.ParentId == 0 ? // This seems odd, but Norrinix reports 0 to mean that there is no parent, whereas Milestone
@@ -162,7 +162,7 @@ namespace Norrinix.Configuration
                 accessPoint1Id,
                 device.DeviceName + " (вход)",
                 ACBuiltInIconKeys.AccessPoint,
-                typeId: "T_AccessPoint",
+                typeId: Constants.TypeId.AccessPoint,
                 parentItemId: device.DeviceId);
 
             string accessPoint2Id = CreateAccessPointId(device.DeviceId, Constants.Direction.DirectionA);
@@ -170,7 +170,7 @@ namespace Norrinix.Configuration
                 accessPoint2Id,
                 device.DeviceName + " (выход)",
                 ACBuiltInIconKeys.AccessPoint,
-                typeId: "T_AccessPoint",
+                typeId: Constants.TypeId.AccessPoint,
                 parentItemId: device.DeviceId);
         }
 
@@ -201,14 +201,12 @@ namespace Norrinix.Configuration
                 properties.Add(new ACProperty("Position", credentialHolderDescriptor.Position));
             }
 
-            var ach = new ACCredentialHolder(
+            return new ACCredentialHolder(
                 CreateCredentialHolderId(credentialHolderDescriptor.EmpId),
                 name: credentialHolderDescriptor.Name,
                 nameTags: !string.IsNullOrWhiteSpace(credentialHolderDescriptor.Position) ? new[] { credentialHolderDescriptor.Position } : new string[0],
                 image: img,
                 properties: properties);
-
-            return ach;
         }
 
         public static ACEventType ToAcEventType(EventDescriptor eventDescriptor)
@@ -227,20 +225,17 @@ namespace Norrinix.Configuration
 
         public static string CreateCredentialHolderId(int empId)
         {
-            var credentialHolderId = "CH_" + empId;
-            return credentialHolderId;
+            return "CH_" + empId;
         }
 
         public static string CreateDeviceId(int norrinixApId)
         {
-            var deviceId = "DEV_" + norrinixApId;
-            return deviceId;
+            return "DEV_" + norrinixApId;
         }
 
         public static string CreateEventId(int typeId)
         {
-            var eventId = "EVENT_" + typeId;
-            return eventId;
+            return "EVENT_" + typeId;
         }
 
         public static Constants.Direction ParseApDirection(string accessPointId)
@@ -268,8 +263,7 @@ namespace Norrinix.Configuration
             {
                 return -1;
             }
-            var numericValue = int.Parse(credentialHolderId.Substring(3));
-            return numericValue;
+            return int.Parse(credentialHolderId.Substring(3));
         }
 
         /// <summary>
@@ -317,25 +311,25 @@ namespace Norrinix.Configuration
         {
             if (status == null)
             {
-                yield return "CS_Unknown";
+                yield return Constants.CommonStatusId.Unknown;
             }
-            else if (status.Type == "T_Door")
+            else if (status.Type == Constants.TypeId.Door)
             {
                 if (!status.IsOnline)
                 {
-                    yield return "DS_Unknown";
+                    yield return Constants.DoorStatusId.Unknown;
                     yield break;
                 }
 
-                yield return status.IsOpened ? "DS_Open" : "DS_Closed";
+                yield return status.IsOpened ? Constants.DoorStatusId.Open : Constants.DoorStatusId.Closed;
 
                 // Locked takes priority over normal, and unlocked is assumed when neither flag is
                 // set.
-                yield return status.IsMngLocked ? "DS_Locked" : (status.IsMngNormal ? "DS_Normal" : "DS_Unlocked");
+                yield return status.IsMngLocked ? Constants.DoorStatusId.Locked : (status.IsMngNormal ? Constants.DoorStatusId.Normal : Constants.DoorStatusId.Unlocked);
             }
             else
             {
-                yield return "CS_Unknown";
+                yield return Constants.CommonStatusId.Unknown;
             }
         }
 
@@ -350,7 +344,7 @@ namespace Norrinix.Configuration
                 return ACBuiltInIconKeys.DoorUnknown;
             }
 
-            if (status.Type == "T_Door")
+            if (status.Type == Constants.TypeId.Door)
             {
                 if (status.IsOpened)
                 {
@@ -377,7 +371,7 @@ namespace Norrinix.Configuration
             }
             else
             {
-                return "CS_Unknown";
+                return Constants.CommonStatusId.Unknown;
             }
         }
     }
