@@ -13,13 +13,13 @@ namespace Norrinix.Constants
         /// A server has connected
         /// </summary>
         public static ACEventType ServerConnected =
-            new ACEventType("SE_ServerConnected", "Сервер подключен");
+            new ACEventType(ServerEventId.Connected, "Сервер подключен");
 
         /// <summary>
         /// A server has disconnected.
         /// </summary>
         public static ACEventType ServerDisconnected =
-            new ACEventType("SE_ServerDisconnected", "Соединение с сервером потеряно",
+            new ACEventType(ServerEventId.Disconnected, "Соединение с сервером потеряно",
                             null, null,
                             new[] { TypeCategories.ACBuiltInEventTypeCategories.Error });
 
@@ -34,36 +34,36 @@ namespace Norrinix.Constants
     static class StateTypes
     {
         public static ACStateType ServerDisconnected =
-            new ACStateType("SS_Disconnected", "Нет связи", null,
+            new ACStateType(ServerStatusId.Disconnected, "Нет связи", null,
                             null, new[] { VideoOS.Platform.AccessControl.TypeCategories.ACBuiltInStateTypeCategories.ServerStatusConnectionNotConnected, TypeCategories.ACBuiltInStateTypeCategories.Warning });
 
         public static ACStateType ServerConnected =
-            new ACStateType("SS_Connected", "Есть связь", null,
+            new ACStateType(ServerStatusId.Connected, "Есть связь", null,
                             null, new[] { VideoOS.Platform.AccessControl.TypeCategories.ACBuiltInStateTypeCategories.ServerStatusConnectionConnected });
 
         public static ACStateType DoorUnknown =
-            new ACStateType("DS_Unknown", "Неизвестно", null,
+            new ACStateType(DoorStatusId.Unknown, "Неизвестно", null,
                             null, new[] { TypeCategories.ACBuiltInStateTypeCategories.Error });
 
         public static ACStateType DoorOpen =
-            new ACStateType("DS_Open", "Открыто", null,
+            new ACStateType(DoorStatusId.Open, "Открыто", null,
                             null, new[] { TypeCategories.ACBuiltInStateTypeCategories.DoorStateOpen });
 
         public static ACStateType DoorClosed =
-            new ACStateType("DS_Closed", "Закрыто", null,
+            new ACStateType(DoorStatusId.Closed, "Закрыто", null,
                             null, new[] { TypeCategories.ACBuiltInStateTypeCategories.DoorStateClosed });
         public static ACStateType DoorLocked =
-            new ACStateType("DS_Locked", "Заблокировано", null,
+            new ACStateType(DoorStatusId.Locked, "Заблокировано", null,
                             null, new[] { TypeCategories.ACBuiltInStateTypeCategories.DoorStateLocked });
         public static ACStateType DoorUnlocked =
-            new ACStateType("DS_Unlocked", "Разблокировано", null,
+            new ACStateType(DoorStatusId.Unlocked, "Разблокировано", null,
                             null, new[] { TypeCategories.ACBuiltInStateTypeCategories.DoorStateUnlocked });
 
         /// <summary>
         /// DoorNormal carries no category, unlike the other door states.
         /// </summary>
         public static ACStateType DoorNormal =
-            new ACStateType("DS_Normal", "Нормальный", null);
+            new ACStateType(DoorStatusId.Normal, "Нормальный", null);
 
 
         /// <summary>
@@ -80,32 +80,32 @@ namespace Norrinix.Constants
     static class CommandTypes
     {
         public static ACCommandType DoorUnlock =
-            new ACCommandType("DC_Unlock", "Разблокировать", null);
+            new ACCommandType(DoorCommandId.Unlock, "Разблокировать", null);
         public static ACCommandType DoorLock =
-            new ACCommandType("DC_Lock", "Заблокировать", null);
+            new ACCommandType(DoorCommandId.Lock, "Заблокировать", null);
 
         public static ACCommandType DoorNormal =
-            new ACCommandType("DC_Normal", "Нормальный", null);
+            new ACCommandType(DoorCommandId.Normal, "Нормальный", null);
 
         /// <summary>
         /// OpenA, OpenB and DoorOprAllow all carry GrantAccess, so each counts as a grant-access
         /// command.
         /// </summary>
         public static ACCommandType DoorOpenA =
-            new ACCommandType("DC_OpenA", "Открыть(выход)", null, null, new[] { VideoOS.Platform.AccessControl.TypeCategories.ACBuiltInCommandTypeCategories.GrantAccess });
+            new ACCommandType(DoorCommandId.OpenA, "Открыть(выход)", null, null, new[] { VideoOS.Platform.AccessControl.TypeCategories.ACBuiltInCommandTypeCategories.GrantAccess });
 
         public static ACCommandType DoorOpenB =
-            new ACCommandType("DC_OpenB", "Открыть(вход)", null, null, new[] { VideoOS.Platform.AccessControl.TypeCategories.ACBuiltInCommandTypeCategories.GrantAccess });
+            new ACCommandType(DoorCommandId.OpenB, "Открыть(вход)", null, null, new[] { VideoOS.Platform.AccessControl.TypeCategories.ACBuiltInCommandTypeCategories.GrantAccess });
 
 
         public static ACCommandType DoorOprAllow =
-            new ACCommandType("DC_OprAllow", "Разрешить доступ", null, null, new[] { VideoOS.Platform.AccessControl.TypeCategories.ACBuiltInCommandTypeCategories.AccessRequest, VideoOS.Platform.AccessControl.TypeCategories.ACBuiltInCommandTypeCategories.GrantAccess });
+            new ACCommandType(DoorCommandId.OprAllow, "Разрешить доступ", null, null, new[] { VideoOS.Platform.AccessControl.TypeCategories.ACBuiltInCommandTypeCategories.AccessRequest, VideoOS.Platform.AccessControl.TypeCategories.ACBuiltInCommandTypeCategories.GrantAccess });
 
         /// <summary>
         /// Deny carries only AccessRequest, while Allow carries both AccessRequest and GrantAccess.
         /// </summary>
         public static ACCommandType DoorOprDeny =
-            new ACCommandType("DC_OprDeny", "Запретить доступ", null, null, new[] { VideoOS.Platform.AccessControl.TypeCategories.ACBuiltInCommandTypeCategories.AccessRequest });
+            new ACCommandType(DoorCommandId.OprDeny, "Запретить доступ", null, null, new[] { VideoOS.Platform.AccessControl.TypeCategories.ACBuiltInCommandTypeCategories.AccessRequest });
 
 
         /// <summary>
@@ -117,7 +117,7 @@ namespace Norrinix.Constants
         /// <summary>
         /// ApOpen is the only command an access point offers.
         /// </summary>
-        public static ACCommandType ApOpen = new ACCommandType("APC_OPEN", "Открыть", null, null, new[] { VideoOS.Platform.AccessControl.TypeCategories.ACBuiltInCommandTypeCategories.GrantAccess });
+        public static ACCommandType ApOpen = new ACCommandType(ApCommandId.Open, "Открыть", null, null, new[] { VideoOS.Platform.AccessControl.TypeCategories.ACBuiltInCommandTypeCategories.GrantAccess });
 
         public static ACCommandType[] ApCommands = { ApOpen };
     }
@@ -130,7 +130,7 @@ namespace Norrinix.Constants
         /// </summary>
         public static ACUnitType CreateDoorType(IEnumerable<string> eventTypeIds)
         {
-            return new ACUnitType("T_Door", "Дверь", null,
+            return new ACUnitType(TypeId.Door, "Дверь", null,
                                   null, new[] { VideoOS.Platform.AccessControl.TypeCategories.ACBuiltInUnitTypeCategories.Door },
                                   StateTypes.DoorStateTypes.Select(s => s.Id),
                                   CommandTypes.DoorCommands.Select(d => d.Id),
@@ -139,7 +139,7 @@ namespace Norrinix.Constants
 
         public static ACUnitType CreateAccessPointType(IEnumerable<string> eventTypeIds)
         {
-            return new ACUnitType("T_AccessPoint", "Точка доступа", null,
+            return new ACUnitType(TypeId.AccessPoint, "Точка доступа", null,
                                   null, new[] { VideoOS.Platform.AccessControl.TypeCategories.ACBuiltInUnitTypeCategories.AccessPoint },
                                   null,
                                   CommandTypes.ApCommands.Select(d => d.Id),
@@ -151,7 +151,7 @@ namespace Norrinix.Constants
         /// fields are read. The server type declares states and events but no commands.
         /// </summary>
         public static ACServerType ServerType =
-            new ACServerType("T_Server", "Norrinix", ACBuiltInIconKeys.ServerConnected,
+            new ACServerType(TypeId.Server, "Norrinix", ACBuiltInIconKeys.ServerConnected,
                              null, null,
                              StateTypes.ServerStateTypes.Select(s => s.Id),
                              null,
