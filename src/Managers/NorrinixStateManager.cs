@@ -36,13 +36,13 @@ namespace Norrinix.Managers
         }
 
         /// <summary>
-        /// A door not heard of yet is reported as unknown.
+        /// A door not heard of yet is reported as an offline door, which reads as unknown.
         /// </summary>
         public override IEnumerable<ACState> GetStates(IEnumerable<string> ids)
         {
             return ids.Select(id => _states.TryGetValue(id, out var state)
                 ? state
-                : new ACState(id, new[] { DoorStatusId.Unknown }, ACBuiltInIconKeys.DoorUnknown)).ToList();
+                : NorrinixTypeConverter.ToAcState(new DeviceStatus(id, TypeId.Door, 0))).ToList();
         }
 
         void client_StateChanged(object sender, StateChangedEventArgs e)
